@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Net.Http.Json;
-using TorviLia.Models;
 
 namespace TorviLia.Services;
 

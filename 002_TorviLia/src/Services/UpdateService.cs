@@ -12,7 +12,11 @@ public sealed class UpdateService
 {
     public static UpdateService Current { get; } = new();
 
-    private const string UpdateBase = "https://update.lanrolor.example";
+    private const string DefaultUpdateBase = "https://update.lanrolor.example";
+    // TORVILIA_UPDATE_URL, read at each use, points the update check at another server, such as
+    // a local one.
+    private static string UpdateBase =>
+        Environment.GetEnvironmentVariable("TORVILIA_UPDATE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : DefaultUpdateBase;
     private const string Product = "torvilia";
     private const string Channel = "stable";
 

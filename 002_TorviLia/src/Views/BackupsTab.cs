@@ -130,7 +130,7 @@ public class BackupsTab : UserControl
                     Toast.Show("Backup restored", Toast.Kind.Success);
                 }
                 catch (Exception ex) { Toast.Show("Restore failed: " + ex.Message, Toast.Kind.Error); }
-            }, danger: true);
+            }, critical: true);
             right.Children.Add(restore);
             var del = new Button {Content = "✕", Style = St("GhostButton"), Padding = new Thickness(10,4,10,4), Margin = new Thickness(8,0,0,0)};
             del.Click += (_,_) => Modal.Confirm("Delete backup", $"Delete \"{b.name}\"? This can't be undone.", "Delete", "Cancel", async () =>
@@ -144,7 +144,7 @@ public class BackupsTab : UserControl
                     await Load();
                 }
                 catch (Exception ex) { Toast.Show("Delete failed: " + ex.Message, Toast.Kind.Error); }
-            }, danger: true);
+            }, critical: true);
             right.Children.Add(del);
             // Column 1 is auto-sized, so the buttons keep their width while the star column gives
             // the name and details whatever space is left.

@@ -223,7 +223,7 @@ public class FilesTab : UserControl
                 try { await AgentService.Current.DeleteFileAsync(_server.id, e.path); await Load(_path); }
                 catch (Exception ex) { Toast.Show("Delete failed: " + ex.Message, Toast.Kind.Error); }
             },
-            destructive: true);
+            critical: true);
         Grid.SetColumn(del, 3);
         grid.Children.Add(del);
         card.Child = grid;
