@@ -424,10 +424,9 @@ public class ServersView : UserControl
         action.Click += async (_, e) =>
         {
             e.Handled = true;
-            // The action uses the state captured when this card was built. After in-place
-            // refreshes it can differ from the label shown, because the closure's `s` is not
-            // updated.
-            await AgentService.Current.ActionAsync(s.id, s.state == "running" ? "stop" : "start");
+            // The action follows the label the button shows now, which RefreshServerStates keeps
+            // in step with the server's state, not the state captured when the card was built.
+            await AgentService.Current.ActionAsync(s.id, (string)action.Content == Loc.Current.T("server.stop") ? "stop" : "start");
             // The short delay gives the agent time to report the new state before the poll reads
             // it.
             await Task.Delay(600);
