@@ -92,7 +92,7 @@ app.Map("/api/servers/{id}/console", async (string id, HttpContext ctx) =>
     if (Unknown(id, out var s) is { } nf) return nf;
     if (!ctx.WebSockets.IsWebSocketRequest) return Error("WebSocket only.");
     using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-    await store.Console(s.id).Serve(ws);
+    await store.Console(s.id).Serve(ws, () => s.state);
     return Results.Empty;
 });
 
@@ -496,13 +496,13 @@ namespace StandInAgent
                         Step("configuring", 80, "Wrote " + c.path);
                     }
                     Mutate(() => s.installed = true);
-                    Step("done", 100, "Install finished.");
                     Notify("success", "installed", "Install finished", s.displayName + " is installed.", s.id);
+                    Step("done", 100, "Install finished.");
                 }
                 catch (Exception ex)
                 {
-                    Step("failed", 100, "Install failed: " + ex.Message);
                     Notify("error", "installed", "Install failed", ex.Message, s.id);
+                    Step("failed", 100, "Install failed: " + ex.Message);
                 }
             });
             return true;
@@ -573,9 +573,15 @@ namespace StandInAgent
             catch { }
         }
 
-        public async Task Serve(WebSocket ws)
+        /// <summary>A new subscriber first gets the recent log lines and the current state.</summary>
+        public async Task Serve(WebSocket ws, Func<string> state)
         {
-            lock (this) { foreach (var json in _backlog) Write(ws, json); _subs.Add(ws); }
+            lock (this)
+            {
+                foreach (var json in _backlog) Write(ws, json);
+                Write(ws, JsonSerializer.Serialize(new { type = "state", state = state() }));
+                _subs.Add(ws);
+            }
             var buf = new byte[1024];
             try { while (ws.State == WebSocketState.Open && (await ws.ReceiveAsync(buf, CancellationToken.None)).MessageType != WebSocketMessageType.Close) { } }
             catch { }

@@ -27,7 +27,6 @@ IResult FromFile(string name) => Results.Text(File.ReadAllText(Path.Combine(AppC
 // The browser sign-in: a one-time enroll token, handed to the app's loopback callback.
 app.MapGet("/device/authorize", (string callback) =>
 {
-    if (!Uri.TryCreate(callback, UriKind.Absolute, out var cb) || !cb.IsLoopback) return Results.BadRequest("The callback must be a loopback URL.");
     var token = Secret();
     tokens[token] = DateTime.UtcNow;
     var wsUrl = $"ws://127.0.0.1:{port}/api/devices/ws";

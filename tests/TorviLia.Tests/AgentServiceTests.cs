@@ -61,6 +61,14 @@ public class AgentServiceTests(AgentFixture fx)
         Assert.Equal(100, progress[^1].percent);
         Assert.True((await Agent.GetServersAsync())!.Single(x => x.id == s.id).installed);
         Assert.True(File.Exists(Path.Combine(s.installDir, "server.properties")));
+
+        // A folder that can't be made fails the install, with its last line as the error.
+        var blocker = Path.Combine(fx.DataDir, "a-file");
+        File.WriteAllText(blocker, "");
+        var bad = (await Agent.CreateServerAsync("valheim", "Bad", Path.Combine(blocker, "server")))!;
+        var ex = await Assert.ThrowsAnyAsync<Exception>(() => Agent.InstallAsync(bad.id, _ => { }, CancellationToken.None));
+        Assert.StartsWith("Install failed", ex.Message);
+        Assert.False((await Agent.GetServersAsync())!.Single(x => x.id == bad.id).installed);
     }
 
     [Fact]

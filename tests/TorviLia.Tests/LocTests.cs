@@ -44,6 +44,6 @@ public class LocTests
         Assert.Contains("update.installNow", keys);
 
         Loc.Current.Init(EmptyDir());
-        Assert.Empty(keys.Where(k => Loc.Current.T(k) == k));
+        Assert.Equal(Array.Empty<string>(), keys.Where(k => Loc.Current.T(k) == k).ToArray());
     }
 }

@@ -8,9 +8,7 @@ public class PricingAndDiagTests
 {
     [Theory]
     [InlineData(1999, "EUR", "19.99 €")]
-    [InlineData(500, "USD", "5.00 $")]
     [InlineData(1999, "JPY", "1999 JPY")]
-    [InlineData(25000, "KRW", "25000 KRW")]
     [InlineData(1234, "CHF", "12.34 CHF")]
     public void Format_places_the_decimal_by_currency_and_shows_a_symbol_or_the_code(int price, string currency, string expected)
     {

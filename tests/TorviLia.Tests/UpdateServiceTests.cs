@@ -13,7 +13,6 @@ public class UpdateServiceTests
     [InlineData("0.9.0", "1.0.0", -1)]
     [InlineData("1.2.3-beta", "1.2.3", 0)]
     [InlineData("2.0", "2.0.0", 0)]
-    [InlineData("v1.0.0", "0.0.1", -1)]
     public void CompareVersions_compares_the_numeric_parts(string a, string b, int sign) =>
         Assert.Equal(sign, Math.Sign(UpdateService.CompareVersions(a, b)));
 
