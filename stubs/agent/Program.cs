@@ -534,7 +534,9 @@ namespace StandInAgent
         /// <summary>A sample for each running server; there is no game process to measure.</summary>
         public void SampleMetrics()
         {
-            foreach (var s in State.servers.Where(x => x.state == "running").ToList())
+            List<Server> running;
+            lock (_gate) running = State.servers.Where(x => x.state == "running").ToList();
+            foreach (var s in running)
             {
                 var h = _history.GetOrAdd(s.id, _ => new());
                 lock (h) { h.Add(new MetricsSample(DateTime.UtcNow, 0, 0, 0)); if (h.Count > 240) h.RemoveAt(0); }
@@ -554,15 +556,16 @@ namespace StandInAgent
         private readonly List<WebSocket> _subs = new();
         private readonly List<string> _backlog = new();
 
-        public void Log(string line) => Send(new { type = "log", line });
-        public void State(string state) => Send(new { type = "state", state });
+        public void Log(string line) => Send(new { type = "log", line }, keep: true);
+        public void State(string state) => Send(new { type = "state", state }, keep: false);
 
-        private void Send(object evt)
+        /// <summary>Log lines are kept for later subscribers; states are not (they get the current one).</summary>
+        private void Send(object evt, bool keep)
         {
             var json = JsonSerializer.Serialize(evt);
             lock (this)
             {
-                if (evt.GetType().GetProperty("line") != null) { _backlog.Add(json); if (_backlog.Count > 200) _backlog.RemoveAt(0); }
+                if (keep) { _backlog.Add(json); if (_backlog.Count > 200) _backlog.RemoveAt(0); }
                 foreach (var ws in _subs.ToList()) Write(ws, json);
             }
         }

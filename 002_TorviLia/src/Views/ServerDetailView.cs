@@ -21,7 +21,6 @@ public class ServerDetailView : UserControl
     private readonly ContentControl _tabHost = new();
     private readonly TextBox _console = new();
     private readonly LogStream _log;
-    private string _tab = "console";
 
     public string? InstallServerType { get; init; }
     public string? InstallVersion { get; init; }
@@ -32,7 +31,7 @@ public class ServerDetailView : UserControl
         _back = back;
         Build();
         UpdateHeader();
-        ShowTab(_tab);
+        ShowTab("console");
 
         // The stream's events come off the UI thread, so each is marshalled back through the
         // dispatcher.
@@ -90,6 +89,7 @@ public class ServerDetailView : UserControl
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         _install.Content = Loc.Current.T("server.install");
         _install.Style = St("PrimaryButton");
+        _install.Margin = new Thickness(0, 0, 10, 0);
         _install.Click += async (_, _) => await Install();
         _startStop.Click += async (_, _) => await Act(_server.state == "running" ? "stop" : "start");
         _restart.Content = Loc.Current.T("server.restart");
@@ -135,7 +135,6 @@ public class ServerDetailView : UserControl
         _startStop.Style = St(running ? "DangerButton" : "PrimaryButton");
         _startStop.IsEnabled = _restart.IsEnabled = s.installed;
         _install.Visibility = s.installed || _progress.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-        _install.Margin = new Thickness(0, 0, 10, 0);
     }
 
     private async Task Act(string action)
@@ -167,14 +166,13 @@ public class ServerDetailView : UserControl
 
     private void ShowTab(string tab)
     {
-        _tab = tab;
         _tabBar.Children.Clear();
         foreach (var t in Tabs)
         {
             var btn = new Button
             {
                 Content = Loc.Current.T("server." + t),
-                Style = St(t == _tab ? "PrimaryButton" : "GhostButton"),
+                Style = St(t == tab ? "PrimaryButton" : "GhostButton"),
                 Margin = new Thickness(0, 0, 8, 0),
                 Padding = new Thickness(14, 6, 14, 6),
             };

@@ -85,8 +85,8 @@ public class ServerSettingsTab : UserControl
         }
 
         hs.Children.Add(new TextBlock { Text = Loc.Current.T("settings.addWebhook").ToUpperInvariant(), Style = St("Eyebrow"), Margin = new Thickness(0, 12, 0, 8) });
-        var label = new TextBox { Style = St("Input"), ToolTip = Loc.Current.T("settings.webhookLabel"), Margin = new Thickness(0, 0, 0, 8) };
-        var url = new TextBox { Style = St("Input"), ToolTip = Loc.Current.T("settings.webhookUrl"), Margin = new Thickness(0, 0, 0, 8) };
+        var label = new TextBox { Style = St("Input"), Margin = new Thickness(0, 0, 0, 8) };
+        var url = new TextBox { Style = St("Input"), Margin = new Thickness(0, 0, 0, 8) };
         hs.Children.Add(new TextBlock { Text = Loc.Current.T("settings.webhookLabel"), Style = St("Muted"), FontSize = 12 });
         hs.Children.Add(label);
         hs.Children.Add(new TextBlock { Text = Loc.Current.T("settings.webhookUrl"), Style = St("Muted"), FontSize = 12 });
