@@ -151,6 +151,7 @@ app.MapGet("/api/servers/{id}/mod-files", (string id) =>
 app.MapMethods("/api/servers/{id}/mod-files/{folder}/{name}", new[] { "PUT", "DELETE" }, async (string id, string folder, string name, HttpContext ctx) =>
 {
     if (Unknown(id, out var s) is { } nf) return nf;
+    folder = Uri.UnescapeDataString(folder); // AgentService sends "BepInEx/plugins" as one escaped segment
     if (!catalog[s.gameId].modFolders.Contains(folder)) return Error("Not a mod folder: " + folder);
     if (name != Path.GetFileName(name) || name is "" or "." or "..") return Error("Not a file name: " + name);
     var path = Path.Combine(s.installDir, folder, name);
@@ -502,7 +503,7 @@ namespace StandInAgent
                 catch (Exception ex)
                 {
                     Notify("error", "installed", "Install failed", ex.Message, s.id);
-                    Step("failed", 100, "Install failed: " + ex.Message);
+                    Step("failed", 100, ex.Message);
                 }
             });
             return true;

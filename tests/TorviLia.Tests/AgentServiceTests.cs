@@ -62,12 +62,13 @@ public class AgentServiceTests(AgentFixture fx)
         Assert.True((await Agent.GetServersAsync())!.Single(x => x.id == s.id).installed);
         Assert.True(File.Exists(Path.Combine(s.installDir, "server.properties")));
 
-        // A folder that can't be made fails the install, with its last line as the error.
+        // A folder that can't be made fails the install, with its last line, the reason alone, as the
+        // error: the view puts "Install failed:" before it.
         var blocker = Path.Combine(fx.DataDir, "a-file");
         File.WriteAllText(blocker, "");
         var bad = (await Agent.CreateServerAsync("valheim", "Bad", Path.Combine(blocker, "server")))!;
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => Agent.InstallAsync(bad.id, _ => { }, CancellationToken.None));
-        Assert.StartsWith("Install failed", ex.Message);
+        Assert.DoesNotContain("Install failed", ex.Message);
         Assert.False((await Agent.GetServersAsync())!.Single(x => x.id == bad.id).installed);
     }
 
@@ -133,14 +134,15 @@ public class AgentServiceTests(AgentFixture fx)
         var mc = await fx.NewServer("minecraft");
         Assert.False((await Agent.GetModsAsync(mc.id))!.supported);
         Assert.False(await Agent.SetModsAsync(mc.id, new List<string> { "1" }));
-        var jar = Path.Combine(fx.DataDir, "worldedit.jar");
-        File.WriteAllBytes(jar, new byte[] { 1, 2, 3 });
-        Assert.True(await Agent.UploadModFileAsync(mc.id, "mods", jar));
-        Assert.Equal(new[] { "worldedit.jar" }, (await Agent.GetModFilesAsync(mc.id))!.folders["mods"]);
-        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(mc.installDir, "mods", "worldedit.jar")));
-        Assert.False(await Agent.UploadModFileAsync(mc.id, "config", jar));
-        Assert.True(await Agent.DeleteModFileAsync(mc.id, "mods", "worldedit.jar"));
-        Assert.Empty((await Agent.GetModFilesAsync(mc.id))!.folders["mods"]);
+        var valheim = await fx.NewServer("valheim");
+        var dll = Path.Combine(fx.DataDir, "ValheimPlus.dll");
+        File.WriteAllBytes(dll, new byte[] { 1, 2, 3 });
+        Assert.True(await Agent.UploadModFileAsync(valheim.id, "BepInEx/plugins", dll));
+        Assert.Equal(new[] { "ValheimPlus.dll" }, (await Agent.GetModFilesAsync(valheim.id))!.folders["BepInEx/plugins"]);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(valheim.installDir, "BepInEx", "plugins", "ValheimPlus.dll")));
+        Assert.False(await Agent.UploadModFileAsync(valheim.id, "mods", dll));
+        Assert.True(await Agent.DeleteModFileAsync(valheim.id, "BepInEx/plugins", "ValheimPlus.dll"));
+        Assert.Empty((await Agent.GetModFilesAsync(valheim.id))!.folders["BepInEx/plugins"]);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class ServerDetailView : UserControl
     private readonly Button _startStop = new(), _restart = new(), _install = new();
     private readonly ProgressBar _bar = new() { Height = 6, Maximum = 100, Margin = new Thickness(0, 12, 0, 6) };
     private readonly StackPanel _progress = new() { Visibility = Visibility.Collapsed };
-    private readonly StackPanel _tabBar = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 20, 0, 16) };
+    private readonly WrapPanel _tabBar = new() { Margin = new Thickness(0, 20, 0, 8) };
     private readonly ContentControl _tabHost = new();
     private readonly TextBox _console = new();
     private readonly LogStream _log;
@@ -32,6 +32,7 @@ public class ServerDetailView : UserControl
         Build();
         UpdateHeader();
         ShowTab("console");
+        _ = Refresh();
 
         // The stream's events come off the UI thread, so each is marshalled back through the
         // dispatcher.
@@ -134,7 +135,15 @@ public class ServerDetailView : UserControl
         _startStop.Content = running ? Loc.Current.T("server.stop") : Loc.Current.T("server.start");
         _startStop.Style = St(running ? "DangerButton" : "PrimaryButton");
         _startStop.IsEnabled = _restart.IsEnabled = s.installed;
-        _install.Visibility = s.installed || _progress.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+        _install.Visibility = s.installed || s.installing || _progress.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>The server as the agent has it now: the caller's copy can be stale.</summary>
+    private async Task Refresh()
+    {
+        var fresh = (await AgentService.Current.GetServersAsync())?.FirstOrDefault(s => s.id == _server.id);
+        if (fresh != null) _server = fresh;
+        UpdateHeader();
     }
 
     private async Task Act(string action)
@@ -155,8 +164,7 @@ public class ServerDetailView : UserControl
                 _stage.Text = p.stage.ToUpperInvariant();
                 _line.Text = p.line;
             }), CancellationToken.None, InstallServerType, InstallVersion);
-            var fresh = (await AgentService.Current.GetServersAsync())?.FirstOrDefault(s => s.id == _server.id);
-            if (fresh != null) _server = fresh;
+            await Refresh();
             Toast.Show(Loc.Current.T("server.installed"), Toast.Kind.Success);
         }
         catch (Exception ex) { Toast.Show(Loc.Current.T("server.installFailed") + " " + ex.Message, Toast.Kind.Error); }
@@ -173,7 +181,7 @@ public class ServerDetailView : UserControl
             {
                 Content = Loc.Current.T("server." + t),
                 Style = St(t == tab ? "PrimaryButton" : "GhostButton"),
-                Margin = new Thickness(0, 0, 8, 0),
+                Margin = new Thickness(0, 0, 8, 8),
                 Padding = new Thickness(14, 6, 14, 6),
             };
             btn.Click += (_, _) => ShowTab(t);
