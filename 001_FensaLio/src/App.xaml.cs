@@ -239,13 +239,16 @@ public class MainWindow : Window
     }
 
     /// <summary>Copies every payload file into the install dir. Whole-file replacement; locked
-    /// files are retried.</summary>
+    /// files are retried, and any other file that still fails makes the whole copy fail.</summary>
     private bool CopyTreeWithRetry(string src, string dst)
     {
         try
         {
             int copied = 0, failed = 0;
             bool hasAgent = false;
+            // The updater's own exe and dll are in use while it runs, so they can't be replaced and
+            // don't fail the copy.
+            var self = Path.GetFileNameWithoutExtension(System.Environment.ProcessPath);
             foreach (var file in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories))
             {
                 var rel = Path.GetRelativePath(src, file);
@@ -253,12 +256,12 @@ public class MainWindow : Window
                     hasAgent = true;
                 var dest = Path.Combine(dst, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                if (CopyWithRetry(file, dest)) copied++; else { failed++; Log("failed copying " + rel); }
+                if (CopyWithRetry(file, dest)) copied++; else { if (!string.Equals(Path.GetFileNameWithoutExtension(rel), self, System.StringComparison.OrdinalIgnoreCase)) failed++; Log("failed copying " + rel); }
             }
             Log($"copied {copied} files, {failed} failed, agent present in payload: {hasAgent}");
             if (!hasAgent)
                 Log("WARNING: no agent/ folder in update payload - the agent will NOT be updated. The published zip must include agent/.");
-            return File.Exists(_target);
+            return failed == 0 && File.Exists(_target);
         }
         catch (System.Exception ex) { Log("CopyTree error: " + ex.Message); return false; }
     }
