@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using TorviLia.Services;
 using Xunit;
 
@@ -24,19 +22,10 @@ public class UpdateServiceTests
         Assert.NotEqual("0.0.0", v);
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task A_download_that_is_neither_exe_nor_zip_is_refused_and_nothing_is_applied()
     {
-        var port = FreePort();
+        var port = HubStandIn.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -69,17 +58,11 @@ public class UpdateServiceTests
         var releases = Directory.CreateTempSubdirectory("torvilia-releases-").FullName;
         var current = UpdateService.Current.CurrentVersion;
         File.WriteAllText(Path.Combine(releases, $"TorviLia-{current}.zip"), "PK");
-        var port = FreePort();
-        var exe = Path.Combine(AppContext.BaseDirectory, "hub", OperatingSystem.IsWindows() ? "hub-standin.exe" : "hub-standin");
-        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(exe)! };
-        foreach (var a in new[] { "--port", port.ToString(), "--releases", releases }) psi.ArgumentList.Add(a);
-        using var hub = Process.Start(psi)!;
-        hub.BeginOutputReadLine();
-        Environment.SetEnvironmentVariable("TORVILIA_UPDATE_URL", $"http://127.0.0.1:{port}/");
+        using var hub = await HubStandIn.StartAsync(releases);
+        Environment.SetEnvironmentVariable("TORVILIA_UPDATE_URL", hub.Url + "/");
         try
         {
             using var http = new HttpClient();
-            await AgentFixture.Eventually(() => { try { return http.GetAsync($"http://127.0.0.1:{port}/api/announcements").Result.IsSuccessStatusCode; } catch { return false; } }, "the hub answers");
 
             var same = await UpdateService.Current.CheckAsync();
             Assert.NotNull(same);
@@ -90,14 +73,13 @@ public class UpdateServiceTests
             var newer = (await UpdateService.Current.CheckAsync())!;
             Assert.True(newer.Available);
             Assert.Equal(("99.1.0", "Faster backups."), (newer.LatestVersion, newer.Changelog));
-            Assert.StartsWith($"http://127.0.0.1:{port}/latest.php", newer.DownloadUrl);
+            Assert.StartsWith(hub.Url + "/latest.php", newer.DownloadUrl);
             var zip = await http.GetAsync(newer.DownloadUrl);
             Assert.Equal("TorviLia-99.1.0.zip", zip.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
         }
         finally
         {
             Environment.SetEnvironmentVariable("TORVILIA_UPDATE_URL", null);
-            hub.Kill();
             Directory.Delete(releases, true);
         }
     }

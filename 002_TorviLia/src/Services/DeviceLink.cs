@@ -5,8 +5,8 @@ public static class DeviceLink{
  public static async Task<(string enrollToken,string wsUrl)> LinkViaBrowserAsync(string hubUrl,CancellationToken ct=default){
   var listener=new HttpListener();int port=0;
   // Tries ports 53120 through 53179 in order and skips any port that fails to start, so the first
-  // free port wins.
-  for(int p=53120;p<53180;p++){try{listener.Prefixes.Clear();listener.Prefixes.Add($"http://127.0.0.1:{p}/");listener.Start();port=p;break;}catch{continue;}}
+  // free port wins. A failed Start closes the listener, so the next port gets a new one.
+  for(int p=53120;p<53180;p++){try{listener.Prefixes.Clear();listener.Prefixes.Add($"http://127.0.0.1:{p}/");listener.Start();port=p;break;}catch{listener=new HttpListener();continue;}}
   if(port==0)throw new Exception("No free local port for sign-in.");
   // The finally block stops the listener on every exit path, including timeout and cancellation.
   try{
