@@ -13,10 +13,10 @@ public sealed class LogStream:IDisposable{ public event Action<string>? OnLog; p
  /// Any receive error or cancellation ends the loop silently, and no event is raised when the
  /// connection drops.
  /// </summary>
- async Task ReceiveLoop(){var buf=new byte[16384];var sb=new StringBuilder();try{
+ async Task ReceiveLoop(){var buf=new byte[16384];var sb=new StringBuilder();var dec=Encoding.UTF8.GetDecoder();var chars=new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];try{
    // Chunks accumulate until EndOfMessage, so a message larger than the 16384-byte buffer is
-   // dispatched as one JSON string.
-   while(_ws.State==WebSocketState.Open&&!_cts.IsCancellationRequested){var r=await _ws.ReceiveAsync(new ArraySegment<byte>(buf),_cts.Token);if(r.MessageType==WebSocketMessageType.Close)break;sb.Append(Encoding.UTF8.GetString(buf,0,r.Count));if(r.EndOfMessage){ var json=sb.ToString();sb.Clear(); Dispatch(json);}}
+   // dispatched as one JSON string. The decoder keeps a character split across two chunks whole.
+   while(_ws.State==WebSocketState.Open&&!_cts.IsCancellationRequested){var r=await _ws.ReceiveAsync(new ArraySegment<byte>(buf),_cts.Token);if(r.MessageType==WebSocketMessageType.Close)break;sb.Append(chars,0,dec.GetChars(buf,0,r.Count,chars,0,r.EndOfMessage));if(r.EndOfMessage){ var json=sb.ToString();sb.Clear(); Dispatch(json);}}
   }catch{}}
  void Dispatch(string json){try{var d=JsonSerializer.Deserialize<EventDto>(json);if(d==null)return;
    // "ready" is reported as state "running". Unknown types, null fields and malformed JSON are

@@ -237,11 +237,13 @@ public static class Modal
         // Find the backdrop (parent of the card)
         if (card.Parent is not Border backdrop) return;
 
+        // Disabled at once, so a second click on a card that is fading out (a double-click on
+        // confirm) does nothing.
+        backdrop.IsEnabled = false;
         var fade = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(140));
         fade.Completed += (_, _) =>
         {
-            // The backdrop stays in the tree, and keeps catching clicks, until the 140 ms fade
-            // ends.
+            // The backdrop stays in the tree until the 140 ms fade ends.
             host.Children.Remove(backdrop);
             // The host is hidden only when the last modal is gone, so closing one of two stacked
             // modals keeps the layer visible.

@@ -307,7 +307,7 @@ Step 45 'Extracting update...'
 Expand-Archive -Force '{downloaded.Replace("'", "''")}' '{dir.Replace("'", "''")}\extracted'
 $found = Get-ChildItem -Path '{dir.Replace("'", "''")}\extracted' -Recurse -Filter '{exeName.Replace("'", "''")}' | Select-Object -First 1
 if (-not $found) {{ $found = Get-ChildItem -Path '{dir.Replace("'", "''")}\extracted' -Recurse -Filter '*.exe' | Select-Object -First 1 }}
-if ($found) {{ $newExe = $found.FullName }}
+if ($found) {{ $newExe = $found.FullName }} else {{ $newExe = $null }}
 Log ('new exe = ' + $newExe)
 "
             : "";
@@ -354,7 +354,7 @@ $newExe = '{downloaded.Replace("'", "''")}'
 Step 65 'Installing new version...'
 $target = '{targetExe.Replace("'", "''")}'
 $ok = $false
-for ($i=0; $i -lt 10; $i++) {{
+for ($i=0; $newExe -and $i -lt 10; $i++) {{
   try {{ Copy-Item -Path $newExe -Destination $target -Force -ErrorAction Stop; $ok = $true; break }}
   catch {{ Start-Sleep -Seconds 1 }}
 }}

@@ -9,6 +9,8 @@ public class BackupsTab : UserControl
 {
     private readonly ServerDto _server;
     private readonly StackPanel _list = new();
+    /// <summary>Counts the loads started, so a load that a newer one overtook drops its answer.</summary>
+    private int _loads;
 
     public BackupsTab(ServerDto server)
     {
@@ -35,10 +37,10 @@ public class BackupsTab : UserControl
             // Disabling the button while the create and reload run stops a second click from
             // starting another backup.
             create.IsEnabled = false;
-            await AgentService.Current.CreateBackupAsync(_server.id, "manual");
+            var ok = await AgentService.Current.CreateBackupAsync(_server.id, "manual");
             await Load();
             create.IsEnabled = true;
-            Toast.Show("Backup created", Toast.Kind.Success);
+            Toast.Show(ok ? "Backup created" : "Backup failed", ok ? Toast.Kind.Success : Toast.Kind.Error);
         };
         top.Children.Add(create);
         wrap.Children.Add(top);
@@ -96,10 +98,12 @@ public class BackupsTab : UserControl
     /// </summary>
     private async Task Load()
     {
+        var load = ++_loads;
         // Clearing first means each reload rebuilds every card from the agent's current list, so
         // stale or deleted entries never linger.
         _list.Children.Clear();
         var backups = await AgentService.Current.GetBackupsAsync(_server.id);
+        if (load != _loads) return;
         // A null result and an empty list are treated the same and both show the empty message.
         if (backups == null || backups.Count == 0)
         {

@@ -216,7 +216,7 @@ public static class CreateServerModal
             }
         };
 
-        // Unlike Create, Import doesn't disable its button while the call is pending.
+        // Like Create, Import is disabled while the call is pending and re-enabled only on failure.
         importBtn.Click += async (_, _) =>
         {
             if (string.IsNullOrWhiteSpace(dirBox.Text))
@@ -224,6 +224,7 @@ public static class CreateServerModal
                 Toast.Show(Loc.Current.T("create.pickFolderFirst"), Toast.Kind.Warning);
                 return;
             }
+            importBtn.IsEnabled = false;
             try
             {
                 var name = string.IsNullOrWhiteSpace(nameBox.Text) ? game.name : nameBox.Text;
@@ -240,6 +241,7 @@ public static class CreateServerModal
             catch (Exception ex)
             {
                 Toast.Show(Loc.Current.T("create.importFailed") + " " + ex.Message, Toast.Kind.Error);
+                importBtn.IsEnabled = true;
             }
         };
     }

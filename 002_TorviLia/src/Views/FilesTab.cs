@@ -18,6 +18,8 @@ public class FilesTab : UserControl
     /// root.
     /// </summary>
     private string _path = "";
+    /// <summary>Counts the loads started, so a load that a newer one overtook drops its answer.</summary>
+    private int _loads;
 
     public FilesTab(ServerDto server)
     {
@@ -76,6 +78,7 @@ public class FilesTab : UserControl
     /// </summary>
     private async System.Threading.Tasks.Task Load(string path)
     {
+        var load = ++_loads;
         _path = path;
         _list.Children.Clear();
         BuildCrumbs();
@@ -83,6 +86,7 @@ public class FilesTab : UserControl
         try { listing = await AgentService.Current.ListFilesAsync(_server.id, path); }
         catch (Exception ex)
         {
+            if (load != _loads) return;
             // A 404 in the message is taken to mean the agent lacks the file endpoints, so a hint
             // replaces the raw error.
             var msg = ex.Message.Contains("404")
@@ -91,6 +95,7 @@ public class FilesTab : UserControl
             ShowError(msg);
             return;
         }
+        if (load != _loads) return;
         if (listing is null) { ShowError("Could not load files."); return; }
 
         // Only non-root folders get an up row; ParentOf of a top-level folder yields "", which

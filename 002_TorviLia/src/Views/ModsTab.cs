@@ -12,6 +12,8 @@ public class ModsTab : UserControl
 {
     private readonly ServerDto _server;
     private readonly StackPanel _root = new();
+    /// <summary>Counts the loads started, so a load that a newer one overtook drops its answer.</summary>
+    private int _loads;
 
     public ModsTab(ServerDto server)
     {
@@ -27,11 +29,13 @@ public class ModsTab : UserControl
 
     private async System.Threading.Tasks.Task Load()
     {
+        var load = ++_loads;
         // Load is re-run after every upload and successful delete, so it rebuilds the whole tab
         // from scratch; clearing first keeps cards from stacking up on each refresh.
         _root.Children.Clear();
         var ids = await AgentService.Current.GetModsAsync(_server.id);
         var files = await AgentService.Current.GetModFilesAsync(_server.id);
+        if (load != _loads) return;
         // A null response counts as unsupported, so a failed call on both lists falls through to
         // the "unmanaged" notice.
         bool idsSupported = ids?.supported == true;

@@ -13,6 +13,8 @@ public class ScheduleTab : UserControl
     private ComboBox _kind, _mode, _weekday, _dayOfMonth;
     private TextBox _time, _interval;
     private readonly StackPanel _list = new();
+    /// <summary>Counts the loads started, so a load that a newer one overtook drops its answer.</summary>
+    private int _loads;
 
     public ScheduleTab(ServerDto server) { _server = server; Build(); LoadTasks(); }
 
@@ -124,11 +126,13 @@ public class ScheduleTab : UserControl
         // Repeats the Pro check because this is also called after add and remove, and Build may
         // have skipped the controls.
         if (!AgentService.Current.IsPro) return;
+        var load = ++_loads;
         // The whole list is rebuilt on each load. Clearing first keeps rows from being appended
         // twice.
         _list.Children.Clear();
 
         var tasks = await AgentService.Current.GetScheduleTasksAsync(_server.id);
+        if (load != _loads) return;
         // An empty result shows a hint instead of the "Active tasks" header.
         if (tasks.Count == 0)
         {

@@ -22,6 +22,8 @@ public class ServersView : UserControl
     // them in-place instead of rebuilding the whole list (which would nuke
     // hover states / flicker every 5s).
     private readonly Dictionary<string, ServerStatusWidgets> _statusWidgets = new();
+    /// <summary>Counts the loads started, so a load that a newer one overtook drops its answer.</summary>
+    private int _loads;
 
     private sealed class ServerStatusWidgets
     {
@@ -181,11 +183,13 @@ public class ServersView : UserControl
 
     private async Task Load()
     {
+        var load = ++_loads;
         // The widget map is cleared together with the visual list so it only ever holds cards that
         // are currently shown. RefreshServerStates compares against this map.
         _list.Children.Clear();
         _statusWidgets.Clear();
         var servers = await AgentService.Current.GetServersAsync();
+        if (load != _loads) return;
 
         if (servers == null || servers.Count == 0)
         {
@@ -210,6 +214,7 @@ public class ServersView : UserControl
                     }
             }
             catch { /* icons are a nice-to-have — never block the list */ }
+            if (load != _loads) return;
         }
 
         // Cluster support — group servers by clusterId.

@@ -104,9 +104,10 @@ public class SettingsView : UserControl
 
     private async Task LoadAgentVersion(TextBlock target, string clientVer)
     {
-        string agentVer = await AgentService.Current.GetAgentVersionAsync();
-        // A null or blank answer means the agent version couldn't be read; the text shows
-        // "unknown" and no comparison is made.
+        string? agentVer = null;
+        try { agentVer = await AgentService.Current.GetAgentVersionAsync(); } catch { }
+        // A null or blank answer, or an agent that can't be reached, means the agent version
+        // couldn't be read; the text shows "unknown" and no comparison is made.
         if (string.IsNullOrWhiteSpace(agentVer))
         {
             target.Text = "unknown";
@@ -308,8 +309,8 @@ public class SettingsView : UserControl
                 // The enroll token is cleared too, so the restarted agent can't re-enroll with a
                 // leftover code.
                 App.Config.HubEnabled = false; App.Config.EnrollToken = ""; App.SaveConfig();
-                await AgentService.Current.RestartAsync(App.DataDir, App.Config.LicenseKey);
-                Toast.Show("Device unlinked.", Toast.Kind.Info);
+                try { await AgentService.Current.RestartAsync(App.DataDir, App.Config.LicenseKey); Toast.Show("Device unlinked.", Toast.Kind.Info); }
+                catch (Exception ex) { Toast.Show("Agent restart failed: " + ex.Message, Toast.Kind.Error); }
                 // Rebuilds the view so the card re-reads device.key and shows the unlinked
                 // controls.
                 Nav.Show(new SettingsView());
