@@ -16,13 +16,13 @@ public class DeviceLinkTests
         var open = Path.Combine(bin, "xdg-open");
         File.WriteAllText(open, "#!/bin/sh\nexec curl -sL \"$1\" >/dev/null\n");
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(open, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        var taken = new TcpListener(IPAddress.Loopback, 53120);
-        taken.Start();
         using var hub = await HubStandIn.StartAsync(bin);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var taken = new TcpListener(IPAddress.Loopback, 53120);
         try
         {
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            taken.Start();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var (token, wsUrl) = await DeviceLink.LinkViaBrowserAsync(hub.Url, timeout.Token);
             Assert.NotEmpty(token);
