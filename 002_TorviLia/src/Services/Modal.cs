@@ -92,22 +92,22 @@ public static class Modal
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var titleLang = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
-                                       VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        titleLang.Children.Add(new Border
+        var titleRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+                                        VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        titleRow.Children.Add(new Border
         {
             Width = 4, Height = 20, CornerRadius = new CornerRadius(2),
             Background = critical ? new SolidColorBrush(Color.FromRgb(0xE0, 0x3A, 0x3A)) : Br("RedRail"),
             Margin = new Thickness(0, 0, 12, 0),
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         });
-        titleLang.Children.Add(new TextBlock
+        titleRow.Children.Add(new TextBlock
         {
             Text = title, Foreground = Br("Text"), FontSize = 17, FontWeight = FontWeights.SemiBold,
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         });
-        Grid.SetColumn(titleLang, 0);
-        header.Children.Add(titleLang);
+        Grid.SetColumn(titleRow, 0);
+        header.Children.Add(titleRow);
 
         var closeBtn = new Button
         {

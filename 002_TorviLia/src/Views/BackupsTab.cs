@@ -67,8 +67,8 @@ public class BackupsTab : UserControl
             // Index 1 is the value 5 in the list {3, 5, 10, 20}.
             keepBox.SelectedIndex = 1;
             rotRow.Children.Add(keepBox);
-            var rotearchive = new Button {Content = "Apply rotation", Style = St("GhostButton"), Margin = new Thickness(10,0,0,0), VerticalAlignment = VerticalAlignment.Center};
-            rotearchive.Click += async (_,_) =>
+            var applyRotation = new Button {Content = "Apply rotation", Style = St("GhostButton"), Margin = new Thickness(10,0,0,0), VerticalAlignment = VerticalAlignment.Center};
+            applyRotation.Click += async (_,_) =>
             {
                 // This falls back to 5 when nothing is selected or the Tag is not an int, which
                 // matches the default selected at index 1.
@@ -83,7 +83,7 @@ public class BackupsTab : UserControl
                 }
                 catch (Exception ex) { Toast.Show("Rotation failed: " + ex.Message, Toast.Kind.Error); }
             };
-            rotRow.Children.Add(rotearchive);
+            rotRow.Children.Add(applyRotation);
             rot.Child = rotRow;
             wrap.Children.Add(rot);
         }

@@ -163,7 +163,7 @@ public class MetricsTab : UserControl
             var area = new Polygon { Fill = Br(brushKey), Opacity = 0.14 };
             var aPts = new PointCollection();
             // Data line (drawn on top)
-            var line2 = new Polyline { Stroke = Br(brushKey), StrokeThickness = 2 };
+            var dataLine = new Polyline { Stroke = Br(brushKey), StrokeThickness = 2 };
             var lPts = new PointCollection();
 
             // The area polygon starts and ends on the baseline so it closes under the data line.
@@ -180,11 +180,11 @@ public class MetricsTab : UserControl
             }
             aPts.Add(new Point((n - 1) * xStep, h));
 
-            line2.Points = lPts;
+            dataLine.Points = lPts;
             area.Points = aPts;
             // The area is added before the line so the line paints over it.
             canvas.Children.Add(area);
-            canvas.Children.Add(line2);
+            canvas.Children.Add(dataLine);
         }
 
         // Drop any existing registration first so re-drawing a chart
