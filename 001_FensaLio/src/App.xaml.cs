@@ -143,7 +143,6 @@ public class MainWindow : Window
             KillAgents();
             await Task.Delay(800);
 
-            var newExe = _source;
             if (_isZip)
             {
                 Set(0.45, "Extracting update…", "");
@@ -172,7 +171,7 @@ public class MainWindow : Window
             }
 
             Set(0.65, "Installing new version…", "");
-            var ok = await Task.Run(() => CopyWithRetry(newExe, _target));
+            var ok = await Task.Run(() => CopyWithRetry(_source, _target));
             if (!ok)
             {
                 await FailAsync("Could not replace the program file. Antivirus may be blocking it.");

@@ -57,9 +57,8 @@ public static class Modal
         content.Children.Add(btns);
 
         // The close action from BuildCard is not needed here because the buttons call Close
-        // directly, but the out parameter must still be received.
-        Action askClose;
-        var card = BuildCard(title, content, critical, out askClose);
+        // directly.
+        var card = BuildCard(title, content, critical, out _);
         cancel.Click  += (_, _) => Close(card);
         // Close runs first, so the fade-out starts even if onConfirm throws or opens another modal
         // over this one.

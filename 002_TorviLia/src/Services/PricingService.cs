@@ -45,7 +45,7 @@ namespace TorviLia.Services
             // Cents -> major unit, unless currency is zero-decimal (JPY/KRW/CLP/VND).
             bool zeroDec = p.currency is "JPY" or "KRW" or "CLP" or "VND";
             // For example, 1999 EUR becomes 19.99, while 1999 JPY stays 1999.
-            decimal amt = zeroDec ? p.price : (decimal)p.price / 100m;
+            decimal amt = zeroDec ? p.price : p.price / 100m;
             string sym = p.currency switch
             {
                 "EUR" => "€",

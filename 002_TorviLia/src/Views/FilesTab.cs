@@ -285,8 +285,7 @@ public class FilesTab : UserControl
         btns.Children.Add(save);
         panel.Children.Add(btns);
 
-        // The returned card is not used; only the close callback is needed.
-        var (card, close) = Modal.Custom(e.name, panel);
+        var (_, close) = Modal.Custom(e.name, panel);
         cancel.Click += (_, _) => close();
         save.Click += async (_, _) =>
         {

@@ -157,7 +157,7 @@ public class MetricsTab : UserControl
             int n = data.Length;
             // Points span the full width, e.g. w = 300 and n = 4 gives xStep 100 and x = 0, 100,
             // 200, 300. A single sample sits at x = 0.
-            double xStep = n > 1 ? (double)w / (n - 1) : (double)w;
+            double xStep = n > 1 ? w / (n - 1) : w;
 
             // Area fill (polygon under the line)
             var area = new Polygon { Fill = Br(brushKey), Opacity = 0.14 };

@@ -196,12 +196,12 @@ public class PlayersTab : UserControl
     /// </summary>
     private void ConfirmAction(string title, string message, string confirmLabel, string action, string ident, string displayName)
     {
-        Modal.Confirm(title, message, confirmLabel, "Cancel", new System.Action(async () =>
+        Modal.Confirm(title, message, confirmLabel, "Cancel", async () =>
         {
             var (ok, err) = await AgentService.Current.PlayerActionAsync(_server.id, action, ident, null);
             // On success the list reloads at once instead of waiting for the next tick.
             if (ok) { Toast.Show(confirmLabel + " sent for " + displayName, Toast.Kind.Success); await Load(); }
             else Toast.Show(confirmLabel + " failed: " + err, Toast.Kind.Error);
-        }), action == "ban");
+        }, action == "ban");
     }
 }
