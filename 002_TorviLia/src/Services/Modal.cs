@@ -11,9 +11,8 @@ namespace TorviLia.Services;
 // === MODAL LAYER ===
 // Semi-transparent backdrop with centered card that follows the Lanrolor style.
 //
-// MainWindow registers the host (the ModalHost Panel that sits above the RootFrame
-// in the main grid popup layer, so modals draw over the RootFrame but not over the titlebar,
-// preserving the approved custom titlebar).
+// MainWindow registers the host (the ModalHost Panel that spans both rows of the main grid
+// above the ContentHost, so modals draw over the page and the custom title bar).
 //
 // Close on backdrop click, on the ✕ button, or via the card's own buttons.
 

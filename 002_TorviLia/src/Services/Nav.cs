@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace TorviLia.Services;
 
 // === TOP-LEVEL VIEW HOST ===
-// MainWindow registers its RootFrame ContentControl here so views can swap themselves in
+// MainWindow registers its ContentHost ContentControl here so views can swap themselves in
 // without pushing to NavigationWindow's history stack.
 public static class Nav
 {
